@@ -1,0 +1,217 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace LormeMex.Desktop.Ui.Dialogs
+{
+    /// <summary>
+    /// Design of one <see cref="PromptField"/>'s input: whether it only takes digits, how many
+    /// characters it may hold, and an optional starting value.
+    /// </summary>
+    internal sealed class PromptField
+    {
+        /// <summary>
+        /// Numeric and DigitsOnly are separate flags: BillDialog sets Numeric for an amount, and
+        /// the ticket prompt sets DigitsOnly for a ticket number.
+        /// </summary>
+        public PromptField(string placeholder, bool numeric = false, int maxLength = 0,
+            string initialValue = "", bool digitsOnly = false)
+        {
+            Placeholder = placeholder;
+            Numeric = numeric;
+            MaxLength = maxLength;
+            InitialValue = initialValue;
+            DigitsOnly = digitsOnly;
+        }
+
+        public string Placeholder { get; }
+
+        public bool Numeric { get; }
+
+        public int MaxLength { get; }
+
+        public string InitialValue { get; }
+
+        public bool DigitsOnly { get; }
+    }
+
+    /// <summary>
+    /// Shows the dark, card-themed dialog used for desktop confirmations and data prompts,
+    /// following the POS color conventions: green to confirm, red for danger, blue accent,
+    /// and gray for cancel. Take over <see cref="MessageBox"/> for these cases.
+    /// </summary>
+    internal static class Alerts
+    {
+        public static readonly Color ConfirmGreen = Theme.Emerald600;
+        public static readonly Color ConfirmBlue = Theme.Blue600;
+        public static readonly Color DangerRed = Theme.Red500;
+        public static readonly Color CancelGray = Theme.Slate700;
+
+        /// <summary>
+        /// Shows a message with a single "Aceptar" (OK) button. <c>autoCloseMs</c> closes it
+        /// by itself after that many milliseconds.
+        /// </summary>
+        public static void Message(IWin32Window owner, string title, string text = null,
+            DialogIcon icon = DialogIcon.Error, int autoCloseMs = 0)
+        {
+            using (var dialog = new DarkDialog(title, text, icon, width: 520))
+            {
+                // The one button is both the Enter and the Escape default, so either key closes
+                // the message with OK.
+                dialog.AddButton("Aceptar", DialogResult.OK, ConfirmBlue, isDefault: true, isCancel: true);
+                // Zero or a negative value leaves the message open until the cashier closes it.
+                if (autoCloseMs > 0)
+                {
+                    dialog.CloseAfter(autoCloseMs);
+                }
+
+                dialog.ShowDialog(owner);
+            }
+        }
+
+        /// <summary>
+        /// Shows an error as a themed dialog, taking the message from
+        /// <see cref="UserErrorMessages.For"/> so the cashier sees why the call failed instead of
+        /// a bare "No se pudo" title.
+        /// </summary>
+        public static void Error(IWin32Window owner, string title, Exception exception)
+        {
+            // The caller's title is kept and the mapped exception message becomes the body.
+            Message(owner, title, UserErrorMessages.For(exception));
+        }
+
+        /// <summary>
+        /// Shows a confirm / cancel question. Returns true when the cashier picks the confirm
+        /// button. <paramref name="confirmColor"/> tints the confirm button — green to confirm,
+        /// red for danger, amber for a warning — following the POS color ideology.
+        /// </summary>
+        public static bool Confirm(IWin32Window owner, string title, string text,
+            string confirmText, string cancelText,
+            Color confirmColor, DialogIcon icon = DialogIcon.Warning, bool cancelFirst = false)
+        {
+            using (var dialog = new DarkDialog(title, text, icon, width: 520))
+            {
+                AddConfirmButtons(dialog, confirmText, cancelText, confirmColor, cancelFirst);
+                // Only the confirm button counts. Escape, the cancel button or closing the window
+                // all return false.
+                return dialog.ShowDialog(owner) == DialogResult.OK;
+            }
+        }
+
+        /// <summary>
+        /// Adds the confirm / cancel button pair the POS uses, with the confirm button tinted
+        /// <paramref name="confirmColor"/>. The confirm button is the Enter default and the cancel
+        /// button the Escape default; <paramref name="cancelFirst"/> only puts cancel first.
+        /// </summary>
+        public static void AddConfirmButtons(DarkDialog dialog, string confirmText, string cancelText,
+            Color confirmColor, bool cancelFirst)
+        {
+            // Only the order changes: confirm stays the Enter default and cancel the Escape
+            // default either way.
+            if (cancelFirst)
+            {
+                dialog.AddButton(cancelText, DialogResult.Cancel, CancelGray, isCancel: true);
+                dialog.AddButton(confirmText, DialogResult.OK, confirmColor, isDefault: true);
+            }
+            else
+            {
+                dialog.AddButton(confirmText, DialogResult.OK, confirmColor, isDefault: true);
+                dialog.AddButton(cancelText, DialogResult.Cancel, CancelGray, isCancel: true);
+            }
+        }
+
+        /// <summary>
+        /// Shows a themed prompt asking for one or more values — each described by its own
+        /// <see cref="PromptField"/> — with a confirm / cancel button pair. Returns the trimmed
+        /// values in <paramref name="fields"/> order, or null when cancelled. The first input is
+        /// focused and Enter submits.
+        /// <para>
+        /// <paramref name="validate"/> checks all values before the dialog closes: it returns an
+        /// error message, which is shown inside the dialog so the cashier can fix the
+        /// values, or null to accept and close. <paramref name="validateAsync"/>, when given,
+        /// runs the same kind of check asynchronously.
+        /// </para>
+        /// <para>
+        /// <paramref name="text"/> renders an informational message above the inputs; it stays
+        /// null unless a prompt explains what the values are for.
+        /// </para>
+        /// </summary>
+        public static string[] Prompt(IWin32Window owner, string title,
+            System.Collections.Generic.IReadOnlyList<PromptField> fields, string confirmText,
+            Func<string[], string> validate = null, Func<string[], Task<string>> validateAsync = null,
+            string text = null)
+        {
+            const int ContentWidth = 520;
+            using (var dialog = new DarkDialog(title, text, DialogIcon.None, width: ContentWidth))
+            {
+                // Inputs follow the order of fields, so values[i] always belongs to fields[i].
+                var inputs = new System.Collections.Generic.List<TextBox>(fields.Count);
+                foreach (var field in fields)
+                {
+                    inputs.Add(DialogInputs.Text(field, dialog.ContentWidth));
+                }
+
+                foreach (var input in inputs)
+                {
+                    dialog.AddInput(input);
+                }
+
+                // Values are rebuilt from the current text on every accept attempt, trimmed the
+                // same way as the returned results.
+                dialog.ValidateAccept = () =>
+                {
+                    var values = new string[inputs.Count];
+                    for (var i = 0; i < inputs.Count; i++)
+                    {
+                        values[i] = inputs[i].Text.Trim();
+                    }
+
+                    // With no validate, this returns null and the values are accepted.
+                    return validate?.Invoke(values);
+                };
+                // Left unset when no async check is given, so only the synchronous check applies.
+                if (validateAsync != null)
+                {
+                    dialog.ValidateAcceptAsync = () =>
+                    {
+                        var values = new string[inputs.Count];
+                        for (var i = 0; i < inputs.Count; i++)
+                        {
+                            values[i] = inputs[i].Text.Trim();
+                        }
+
+                        return validateAsync(values);
+                    };
+                }
+
+                AddConfirmButtons(dialog, confirmText, "Cancelar", ConfirmGreen, false);
+
+                // fields must hold at least one entry: inputs[0] throws
+                // ArgumentOutOfRangeException on an empty list when the dialog is shown.
+                dialog.Shown += (_, _) =>
+                {
+                    inputs[0].Focus();
+                    inputs[0].SelectAll();
+                };
+
+                if (dialog.ShowDialog(owner) != DialogResult.OK)
+                {
+                    return null;
+                }
+
+                // Read again after the dialog closes so the result matches the validated, trimmed
+                // text.
+                var results = new string[inputs.Count];
+                for (var i = 0; i < inputs.Count; i++)
+                {
+                    results[i] = inputs[i].Text.Trim();
+                }
+
+                return results;
+            }
+        }
+    }
+}
