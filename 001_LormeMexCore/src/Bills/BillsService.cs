@@ -12,9 +12,9 @@ namespace LormeMex.Core.Bills
         public const int MaxDescriptionLength = 20;
         private const string OkMessage = "OK";
 
-        private readonly CentiApiClient client;
+        private readonly PriroriaApiClient client;
 
-        public BillsService(CentiApiClient client)
+        public BillsService(PriroriaApiClient client)
         {
             this.client = client;
         }
@@ -88,8 +88,8 @@ namespace LormeMex.Core.Bills
             if (!string.Equals(response.Msg, OkMessage, System.StringComparison.OrdinalIgnoreCase)
                 || response.Bills == null)
             {
-                throw new CentiApiException(
-                    CentiErrorKind.ServerError,
+                throw new PriroriaApiException(
+                    PriroriaErrorKind.ServerError,
                     "CENTI " + endpoint + " answered " + response.Msg,
                     serverMessage: response.Msg);
             }

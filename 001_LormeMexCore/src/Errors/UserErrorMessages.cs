@@ -29,20 +29,20 @@ namespace LormeMex.Core.Errors
             {
                 return sessionException.UserMessage;
             }
-            if (!(exception is CentiApiException centiException))
+            if (!(exception is PriroriaApiException centiException))
             {
                 // Any other exception type gets the generic text, so its own message is not shown.
                 return UnexpectedMessage;
             }
             switch (centiException.Kind)
             {
-                case CentiErrorKind.Network:
+                case PriroriaErrorKind.Network:
                     return NetworkMessage;
-                case CentiErrorKind.Timeout:
+                case PriroriaErrorKind.Timeout:
                     return TimeoutMessage;
-                case CentiErrorKind.ServerError:
+                case PriroriaErrorKind.ServerError:
                     return ServerErrorMessage;
-                case CentiErrorKind.InvalidResponse:
+                case PriroriaErrorKind.InvalidResponse:
                     return InvalidResponseMessage;
                 // For the remaining kinds, the server's message is shown when it has non-blank
                 // text. Otherwise the generic failure text is shown.

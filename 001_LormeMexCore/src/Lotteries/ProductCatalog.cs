@@ -16,5 +16,5 @@ public static class ProductCatalog
         product.IsAnimal ? ProductCategory.Animal : ProductCategory.Lottery;
 
     private static bool Matches(Product product, ProductCategory category) =>
-        category == ProductCategory.All || CategoryOf(product) == category;
+        category == ProductCategory.None || CategoryOf(product) == category;
 }

@@ -20,7 +20,7 @@ namespace LormeMex.Core.Sales
                 : 0m;
         }
 
-        public static string Fixed2(decimal amount)
+        public static string Fixed2(this decimal amount)
         {
             return amount.ToString("0.00", CultureInfo.InvariantCulture);
         }
@@ -32,7 +32,7 @@ namespace LormeMex.Core.Sales
         }
 
         /// <summary>Shortest invariant form of an amount.</summary>
-        public static string Plain(decimal amount)
+        public static string Plain(this decimal amount)
         {
             // Keeps up to 12 decimals and drops trailing zeros, so 12.50 becomes "12.5" and 3.000
             // becomes "3".

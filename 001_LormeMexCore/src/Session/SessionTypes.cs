@@ -93,7 +93,8 @@ namespace LormeMex.Core.Session
     {
         InvalidCredentials,
         InactiveUser,
-        DeviceNotAuthorized
+        DeviceNotAuthorized,
+        SessionExpired
     }
 
     public sealed class SessionException : Exception
