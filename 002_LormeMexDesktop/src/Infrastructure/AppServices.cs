@@ -24,7 +24,7 @@ internal sealed class AppServices : IDisposable
 {
     private AppServices(AppSettings settings)
     {
-        Client = new CentiApiClient(settings.CentiBaseUri);
+        Client = new PriroriaApiClient(settings.CentiBaseUri);
         Clock = new ServerClock();
         // Every server date the client reports resyncs the clock. Dispose removes this handler.
         Client.ServerDateReceived += Clock.Synchronize;
@@ -64,7 +64,7 @@ internal sealed class AppServices : IDisposable
     /// </summary>
     public LastLoginStore LastLogin { get; }
 
-    public CentiApiClient Client { get; }
+    public PriroriaApiClient Client { get; }
     public ServerClock Clock { get; }
     public LoginWorkflow Workflow { get; }
     public AssetUrlBuilder Assets { get; }

@@ -482,7 +482,7 @@ namespace LormeMex.Desktop.Ui
                     catch (Exception ex)
                     {
                         AppLog.Error("Replenish lookup failed for ticket " + values[0], ex);
-                        return ex is CentiApiException api && api.Kind == CentiErrorKind.Network
+                        return ex is PriroriaApiException api && api.Kind == PriroriaErrorKind.Network
                             ? "Ticket no encontrado o error de conexión."
                             : UserErrorMessages.For(ex);
                     }

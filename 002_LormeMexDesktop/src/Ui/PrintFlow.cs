@@ -52,7 +52,7 @@ internal sealed class PrintFlow
                     "Cerrar",
                     Alerts.ConfirmBlue,
                     DialogIcon.Error,
-                    highlightSecondary: false);
+                    cancelFirst: false);
 
                 if (!retry)
                     return;

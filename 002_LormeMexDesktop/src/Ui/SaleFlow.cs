@@ -117,22 +117,22 @@ internal sealed class SaleFlow
     {
         switch (result.Outcome)
         {
-            case SaleOutcome.Accepted:
+            case SaleOutcome.Completed:
                 await PreviewAndPrintAsync(result.TicketText!);
                 clearTicket();
                 break;
 
-            case SaleOutcome.AcceptedLimited:
+            case SaleOutcome.Limited:
                 await HandleLimitedAsync(ticket, result, clearTicket);
                 break;
 
-            case SaleOutcome.NoAvailableNumber:
+            case SaleOutcome.NoneAvailable:
                 IsTicketLocked = false;
                 Alerts.Message(owner, "Ningún número disponible",
                     "Números agotados o bloqueados.", DialogIcon.Error);
                 break;
 
-            case SaleOutcome.PendingPrevious:
+            case SaleOutcome.InProgress:
                 Alerts.Message(owner, "Venta en proceso",
                     result.Message ?? "La venta anterior todavía se está procesando. Revise el último ticket antes de intentar de nuevo.",
                     DialogIcon.Warning);
@@ -199,7 +199,7 @@ internal sealed class SaleFlow
     /// </summary>
     private static bool IsOutcomeUnknown(Exception exception) => exception is PriroriaApiException api &&
         api.Kind is PriroriaErrorKind.Timeout or PriroriaErrorKind.Network
-            or PriroriaErrorKind.RateLimited or PriroriaErrorKind.Server;
+            or PriroriaErrorKind.RateLimited or PriroriaErrorKind.ServerError;
 
     private Task PreviewAndPrintAsync(string ticketText)
     {

@@ -65,7 +65,7 @@ internal static class UpdatePrompt
             required ? "Salir" : "Más tarde",
             Alerts.ConfirmGreen,
             DialogIcon.Info,
-            highlightSecondary: false);
+            cancelFirst: false);
 
         if (!accepted)
             return required; // skipping a required update exits the app

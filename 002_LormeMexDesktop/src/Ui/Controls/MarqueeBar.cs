@@ -55,7 +55,7 @@ internal sealed class MarqueeBar : Control
             e.Graphics,
             text,
             Font,
-            new Rectangle(x, 0, int.MaxValue / 2, Height - 1),
+            new Rectangle(x, 0, short.MaxValue, Height - 1),
             Color.Black,
             TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
     }

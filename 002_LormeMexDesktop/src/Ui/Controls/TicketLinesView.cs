@@ -175,7 +175,7 @@ internal sealed class TicketLinesView : ScrollableControl
             new Rectangle(textLeft, bounds.Top, descriptionSize.Width + 2, bounds.Height), Color.White, flags);
 
         // Chance (modality 2) lines also show the wildcard next to it.
-        if (line.Modality == LotteryModality.Chance)
+        if (line.Modality == (int)Core.Lotteries.ProductKind.StylizedLottery)
         {
             Drawing.Text(graphics, Truncate(line.WildcardName, WildcardNameMaxLength), rowFont,
                 new Rectangle(textLeft + descriptionSize.Width + 4, bounds.Top, 40, bounds.Height),

@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using LormeMex.Core.Errors;
 
 namespace LormeMex.Desktop.Ui.Dialogs
 {
@@ -107,7 +108,7 @@ namespace LormeMex.Desktop.Ui.Dialogs
         /// button the Escape default; <paramref name="cancelFirst"/> only puts cancel first.
         /// </summary>
         public static void AddConfirmButtons(DarkDialog dialog, string confirmText, string cancelText,
-            Color confirmColor, bool cancelFirst)
+            Color confirmColor, bool cancelFirst = false)
         {
             // Only the order changes: confirm stays the Enter default and cancel the Escape
             // default either way.
@@ -212,6 +213,230 @@ namespace LormeMex.Desktop.Ui.Dialogs
 
                 return results;
             }
+        }
+    }
+    /// <summary>The mark at the top of a <see cref="DarkDialog"/>.</summary>
+    internal enum DialogIcon
+    {
+        None,
+        Info,
+        Success,
+        Warning,
+        Error
+    }
+
+    /// <summary>
+    /// The dark themed dialog of the POS: icon, title and text, then the body and inputs that the
+    /// caller adds, a line for a refusal, and the buttons. The OK button runs
+    /// <see cref="ValidateAccept"/> and then <see cref="ValidateAcceptAsync"/>; a message keeps the
+    /// dialog open and is shown inside it, null closes it with OK.
+    /// </summary>
+    internal class DarkDialog : Form
+    {
+        private const int Pad = 24;
+        private readonly FlowLayoutPanel layout;
+        private readonly FlowLayoutPanel content;
+        private readonly Label refusal;
+        private readonly FlowLayoutPanel buttons;
+        private Button cancelButton;
+
+        public DarkDialog(string title, string text = null, DialogIcon icon = DialogIcon.None, int width = 520)
+        {
+            ContentWidth = width - 2 * Pad;
+            Text = title;
+            BackColor = Theme.Slate800;
+            ForeColor = Color.White;
+            Font = Theme.Sans(15f);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            ShowInTaskbar = false;
+            StartPosition = FormStartPosition.CenterParent;
+
+            layout = new FlowLayoutPanel
+            {
+                FlowDirection = FlowDirection.TopDown,
+                WrapContents = false,
+                AutoSize = true,
+                Padding = new Padding(Pad),
+                Location = Point.Empty,
+            };
+            if (icon != DialogIcon.None)
+            {
+                layout.Controls.Add(Mark(icon));
+            }
+
+            layout.Controls.Add(Line(title, Theme.Sans(22f, FontStyle.Bold), Color.White));
+            if (!string.IsNullOrEmpty(text))
+            {
+                layout.Controls.Add(Line(text, Theme.Sans(15f), Theme.Slate300));
+            }
+
+            content = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Margin = Padding.Empty };
+            refusal = Line(string.Empty, Theme.Sans(14f, FontStyle.Bold), Theme.Red400);
+            refusal.Visible = false;
+            buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoSize = true, Margin = new Padding(0, 16, 0, 0) };
+            layout.Controls.Add(content);
+            layout.Controls.Add(refusal);
+            layout.Controls.Add(buttons);
+            Controls.Add(layout);
+        }
+
+        /// <summary>The width that body and inputs may take.</summary>
+        public int ContentWidth { get; }
+
+        /// <summary>Checked first when OK is pressed: a message keeps the dialog open.</summary>
+        public Func<string> ValidateAccept { get; set; }
+
+        /// <summary>Checked after <see cref="ValidateAccept"/>; the buttons wait while it runs.</summary>
+        public Func<Task<string>> ValidateAcceptAsync { get; set; }
+
+        public void AddBody(Control control)
+        {
+            control.Margin = new Padding(0, 4, 0, 4);
+            content.Controls.Add(control);
+        }
+
+        public void AddInput(Control control)
+        {
+            control.Margin = new Padding(0, 6, 0, 6);
+            content.Controls.Add(control);
+        }
+
+        public Button AddButton(string text, DialogResult result, Color color, bool isDefault = false, bool isCancel = false)
+        {
+            var button = new Button
+            {
+                Text = text,
+                BackColor = color,
+                ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat,
+                Font = Theme.Sans(15f, FontStyle.Bold),
+                AutoSize = true,
+                MinimumSize = new Size(120, 42),
+                Margin = new Padding(0, 0, 10, 0),
+            };
+            button.FlatAppearance.BorderSize = 0;
+            if (result == DialogResult.OK)
+            {
+                button.Click += async (_, _) => await AcceptAsync();
+            }
+            else
+            {
+                button.DialogResult = result;
+            }
+
+            if (isDefault)
+            {
+                AcceptButton = button;
+            }
+
+            if (isCancel)
+            {
+                cancelButton = button;
+            }
+
+            buttons.Controls.Add(button);
+            return button;
+        }
+
+        /// <summary>Closes the dialog by itself once it has been shown for that long.</summary>
+        public void CloseAfter(int ms)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = ms };
+            timer.Tick += (_, _) =>
+            {
+                timer.Dispose();
+                Close();
+            };
+            Shown += (_, _) => timer.Start();
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            ClientSize = new Size(ContentWidth + 2 * Pad, layout.GetPreferredSize(Size.Empty).Height);
+            base.OnLoad(e);
+        }
+
+        /// <summary>Escape presses the cancel button, whatever its result.</summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData == Keys.Escape && cancelButton != null)
+            {
+                if (cancelButton.Enabled)
+                {
+                    cancelButton.PerformClick();
+                }
+
+                return true;
+            }
+
+            return base.ProcessDialogKey(keyData);
+        }
+
+        private async Task AcceptAsync()
+        {
+            var message = ValidateAccept?.Invoke();
+            if (message == null && ValidateAcceptAsync != null)
+            {
+                SetButtonsEnabled(false);
+                try
+                {
+                    message = await ValidateAcceptAsync();
+                }
+                finally
+                {
+                    SetButtonsEnabled(true);
+                }
+            }
+
+            if (message != null)
+            {
+                refusal.Text = message;
+                refusal.Visible = true;
+                ClientSize = new Size(ClientSize.Width, layout.GetPreferredSize(Size.Empty).Height);
+                return;
+            }
+
+            DialogResult = DialogResult.OK;
+        }
+
+        private void SetButtonsEnabled(bool enabled)
+        {
+            UseWaitCursor = !enabled;
+            foreach (Control button in buttons.Controls)
+            {
+                button.Enabled = enabled;
+            }
+        }
+
+        private Label Line(string text, Font font, Color color) => new()
+        {
+            Text = text,
+            Font = font,
+            ForeColor = color,
+            AutoSize = true,
+            MaximumSize = new Size(ContentWidth, 0),
+            Margin = new Padding(0, 0, 0, 8),
+        };
+
+        private static Label Mark(DialogIcon icon)
+        {
+            var (symbol, color) = icon switch
+            {
+                DialogIcon.Info => ("i", Theme.Blue400),
+                DialogIcon.Success => ("\u2713", Theme.Emerald400),
+                DialogIcon.Warning => ("!", Theme.Amber400),
+                _ => ("\u2715", Theme.Red400),
+            };
+            return new Label
+            {
+                Text = symbol,
+                Font = Theme.Sans(40f, FontStyle.Bold),
+                ForeColor = color,
+                AutoSize = true,
+                Margin = new Padding(0, 0, 0, 4),
+            };
         }
     }
 }

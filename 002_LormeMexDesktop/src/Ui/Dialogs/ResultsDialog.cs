@@ -12,7 +12,7 @@ namespace LormeMex.Desktop.Ui.Dialogs;
 internal static class ResultsDialog
 {
     /// <summary>
-    /// Also the results dialog's maxBodyWidth, which bounds every block width derived below.
+    /// Also the results dialog's width, which bounds every block width derived below.
     /// </summary>
     private const int DialogWidth = 860;
     private const int BlockGapPx = 6;
@@ -30,19 +30,19 @@ internal static class ResultsDialog
     /// <summary>Prompt for date + modality + layout. **null** = cancel.</summary>
     public static (ModalityFilter Modality, bool InColumns, DateTime Date)? AskQuery(IWin32Window? owner, DateTime today)
     {
-        using var dialog = new DarkDialog("Seleccione fecha", maxBodyWidth: 520);
+        using var dialog = new DarkDialog("Seleccione fecha", width: 520);
         // Animalitos is preselected.
         var modality = new ChoiceGroup<ModalityFilter>(new[]
         {
-            ("Animalitos", ModalityFilter.AnimalsOnly), ("Loterías", ModalityFilter.LotteriesOnly), ("Todos", ModalityFilter.All),
-        }, ModalityFilter.AnimalsOnly);
+            ("Animalitos", ModalityFilter.Animals), ("Loterías", ModalityFilter.Lotteries), ("Todos", ModalityFilter.All),
+        }, ModalityFilter.Animals);
         var columns = DialogInputs.Check("Mostrar en columnas");
         var picker = DialogInputs.Date(today, dialog.ContentWidth);
 
         dialog.AddBody(modality);
         dialog.AddBody(columns);
         dialog.AddInput(picker);
-        Alerts.AddConfirmButtons(dialog, "Consultar", "Cancelar", Alerts.ConfirmGreen, acceptIsOk: false);
+        Alerts.AddConfirmButtons(dialog, "Consultar", "Cancelar", Alerts.ConfirmGreen, cancelFirst: false);
         dialog.Shown += (_, _) => picker.Focus();
 
         // Only the date part is returned; the picker's time of day is dropped.
@@ -54,7 +54,7 @@ internal static class ResultsDialog
     /// <summary>Modal results window. **true** = Imprimir was chosen, **false** = just closed.</summary>
     public static bool Show(IWin32Window? owner, DrawResults results, DateTime date, bool showInColumns)
     {
-        using var dialog = new DarkDialog("Resultados", maxBodyWidth: DialogWidth);
+        using var dialog = new DarkDialog("Resultados", width: DialogWidth);
         dialog.AddBody(DialogInputs.Caption(SpanishDate.Long(date), size: 18, style: FontStyle.Bold));
 
         // With no results there is no Imprimir button, and OK maps to Cancel, so this path always
@@ -62,7 +62,7 @@ internal static class ResultsDialog
         if (results.Data.Count == 0)
         {
             dialog.AddBody(DialogInputs.Caption("No hay resultados para esta fecha", size: 16, style: FontStyle.Bold));
-            dialog.AddButton("OK", DialogResult.Cancel, Alerts.ConfirmBlue, makeDefault: true, cancelButton: true);
+            dialog.AddButton("OK", DialogResult.Cancel, Alerts.ConfirmBlue, isDefault: true, isCancel: true);
             dialog.ShowDialog(owner);
             return false;
         }
@@ -75,7 +75,7 @@ internal static class ResultsDialog
         // Only Imprimir yields OK. The "OK" button is Cancel, so Enter (default) and Esc both
         // close without printing.
         dialog.AddButton("Imprimir", DialogResult.OK, Alerts.ConfirmBlue);
-        dialog.AddButton("OK", DialogResult.Cancel, Alerts.CancelGray, makeDefault: true, cancelButton: true);
+        dialog.AddButton("OK", DialogResult.Cancel, Alerts.CancelGray, isDefault: true, isCancel: true);
 
         return dialog.ShowDialog(owner) == DialogResult.OK;
     }

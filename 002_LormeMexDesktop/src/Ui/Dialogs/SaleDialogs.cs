@@ -18,7 +18,7 @@ internal static class SaleDialogs
     /// <summary>"Processing sale" confirmation: flag, big total, Cancel/Process. true = Process.</summary>
     public static bool ConfirmSale(IWin32Window? owner, Currency currency, decimal total)
     {
-        using var dialog = new DarkDialog("Procesar Venta en " + CurrencyNames.DisplayName(currency.Code), maxBodyWidth: 520);
+        using var dialog = new DarkDialog("Procesar Venta en " + CurrencyNames.DisplayName(currency.Code), width: 520);
         var flag = EmbeddedImages.Flag(currency.Code);
         if (flag is not null)
         {
@@ -35,20 +35,20 @@ internal static class SaleDialogs
         dialog.AddBody(new Label { Text = "¿Está seguro de completar la venta?", Font = Theme.Sans(14), ForeColor = Theme.Slate400, AutoSize = true });
 
         // Cancel left / Process right, Process default.
-        dialog.AddButton("Cancelar", DialogResult.Cancel, CancelSaleGray, makeDefault: false, cancelButton: true);
+        dialog.AddButton("Cancelar", DialogResult.Cancel, CancelSaleGray, isDefault: false, isCancel: true);
         // Procesar is the default, so Enter processes the sale; Esc maps to Cancelar.
-        dialog.AddButton("Procesar", DialogResult.OK, Theme.Blue600, makeDefault: true, cancelButton: false);
+        dialog.AddButton("Procesar", DialogResult.OK, Theme.Blue600, isDefault: true, isCancel: false);
         return dialog.ShowDialog(owner) == DialogResult.OK;
     }
 
     /// <summary>30 s countdown (ticks at 1000 ms): Cancelar shows remaining and auto-resolves at 0. true = Aceptar (sell available).</summary>
     public static bool ConfirmLimitedSale(IWin32Window? owner, IReadOnlyList<TicketLine> lines)
     {
-        using var dialog = new DarkDialog("Números Limitados", maxBodyWidth: 520);
+        using var dialog = new DarkDialog("Números Limitados", width: 520);
         dialog.AddBody(BuildLimitedTable(lines, dialog.ContentWidth));
-        dialog.AddButton("Aceptar (Vender Disponibles)", DialogResult.OK, TicketDialogs.SwalPurple, makeDefault: true, cancelButton: false);
+        dialog.AddButton("Aceptar (Vender Disponibles)", DialogResult.OK, TicketDialogs.SwalPurple, isDefault: true, isCancel: false);
         // The reference is kept so each tick can rewrite the remaining seconds on this button.
-        var cancel = dialog.AddButton($"Cancelar ({LimitedSaleSeconds})", DialogResult.Cancel, Alerts.CancelGray, makeDefault: false, cancelButton: true);
+        var cancel = dialog.AddButton($"Cancelar ({LimitedSaleSeconds})", DialogResult.Cancel, Alerts.CancelGray, isDefault: false, isCancel: true);
 
         var remaining = LimitedSaleSeconds;
         // A Forms timer ticks on the UI thread, so the handler can touch controls directly. The

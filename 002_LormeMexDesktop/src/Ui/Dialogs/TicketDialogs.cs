@@ -18,7 +18,7 @@ internal static class TicketDialogs
     /// flag, the same flag the Cerrar buttons get.
     /// </summary>
     public static bool ShowTicket(IWin32Window owner, string title, string ticketText,
-        string acceptText, Color acceptColor, string? cancelText, string? header = null)
+        string acceptText, Color acceptColor, string? cancelText = null, string? header = null)
     {
         using var dialog = new DarkDialog(title, header, width: PreviewWidth);
         dialog.AddBody(Paper(ticketText, dialog.ContentWidth));

@@ -88,8 +88,8 @@ namespace LormeMex.Desktop.Ui.Operations
             }
 
             // Prints only when the results dialog returns true.
-            if (ResultsDialog.Show(owner, results, query.Value.Date, query.Value.AllDay))
-                await printFlow.PrintAsync(owner, Core.Reports.ResultsText.Build(results, query.Value.Date, query.Value.AllDay)).ConfigureAwait(true);
+            if (ResultsDialog.Show(owner, results, query.Value.Date, query.Value.InColumns))
+                await printFlow.PrintAsync(owner, Core.Reports.ResultsText.Build(results, query.Value.Date, query.Value.InColumns)).ConfigureAwait(true);
         }
 
         public async Task ShowSalesAsync()

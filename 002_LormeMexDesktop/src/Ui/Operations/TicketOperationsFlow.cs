@@ -4,16 +4,12 @@ using System.Windows.Forms;
 using LormeMex.Core.Api;
 using LormeMex.Core.Currencies;
 using LormeMex.Core.Errors;
-using LormeMex.Core.Forms;
-using LormeMex.Core.Funcionality;
-using LormeMex.Core.Reporting;
 using LormeMex.Core.Sales;
 using LormeMex.Core.Session;
 using LormeMex.Core.Tickets;
 using LormeMex.Desktop.Infrastructure;
 using LormeMex.Desktop.Ui;
 using LormeMex.Desktop.Ui.Dialogs;
-using LormeMex.Desktop.Ui.Printing;
 
 namespace LormeMex.Desktop.Ui.Operations
 {
@@ -64,7 +60,7 @@ namespace LormeMex.Desktop.Ui.Operations
                     receipt = await services.Tickets.LastTicketAsync(session).ConfigureAwait(true);
                 }
             }
-            catch (CentiApiException ex) when (ex.Kind == CentiErrorKind.EmptyResult)
+            catch (PriroriaApiException ex) when (ex.Kind == PriroriaErrorKind.EmptyResult)
             {
                 Alerts.Message(owner, "Información", "No se encontraron tickets", DialogIcon.Error);
                 return;
@@ -209,7 +205,7 @@ namespace LormeMex.Desktop.Ui.Operations
             {
                 using (BusyIndicator.Show(owner, "Espere, Buscando información..."))
                 {
-                    tickets = await services.Tickets.ListAsync(session, query.Value.kind, query.Value.start)
+                    tickets = await services.Tickets.ListAsync(session, query.Value.Kind, query.Value.Date)
                         .ConfigureAwait(true);
                 }
             }
@@ -224,7 +220,7 @@ namespace LormeMex.Desktop.Ui.Operations
 
             // The list dialog calls back with itself as owner, so detail dialogs open above the
             // list and not the main form.
-            TicketListDialog.Show(owner, query.Value.kind, tickets, ShowDetailAsync);
+            TicketListDialog.Show(owner, query.Value.Kind, tickets, ShowDetailAsync);
         }
 
         /// <summary>

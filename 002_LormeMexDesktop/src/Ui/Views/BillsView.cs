@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using LormeMex.Core.Bills;
 using LormeMex.Desktop.Ui.Controls;
-using LormeMex.Desktop.UI;
 
 namespace LormeMex.Desktop.Ui.Views
 {

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using LormeMex.Core.Replenish;
 using LormeMex.Core.Sales;
 using LormeMex.Desktop.Ui.Controls;
-using LormeMex.Desktop.UI;
 
 namespace LormeMex.Desktop.Ui.Views
 {
