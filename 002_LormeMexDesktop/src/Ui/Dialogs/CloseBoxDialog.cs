@@ -67,6 +67,7 @@ internal static class CloseBoxDialog
                 cash.Cash = AmountText.Parse(cashBox.Text);
                 balance.Text = Row("Saldo", CloseBoxCash.Balance(item.Balance, cash));
             };
+            content.Controls.Add(DialogInputs.Caption("Monto en caja:", Theme.Slate400));
             content.Controls.Add(cashBox);
             var extraLabel = CloseBoxCash.ExtraLabel(item.Currency);
             if (extraLabel != null)
@@ -77,6 +78,7 @@ internal static class CloseBoxDialog
                     cash.Extra = AmountText.Parse(extraBox.Text);
                     balance.Text = Row("Saldo", CloseBoxCash.Balance(item.Balance, cash));
                 };
+                content.Controls.Add(DialogInputs.Caption(extraLabel + ":", Theme.Slate400));
                 content.Controls.Add(extraBox);
             }
 

@@ -358,6 +358,13 @@ namespace LormeMex.Desktop.Ui.Dialogs
             base.OnLoad(e);
         }
 
+        /// <summary>The default button starts with the focus, so Enter presses it; callers may focus an input on Shown.</summary>
+        protected override void OnShown(EventArgs e)
+        {
+            (AcceptButton as Control)?.Focus();
+            base.OnShown(e);
+        }
+
         /// <summary>Escape presses the cancel button, whatever its result.</summary>
         protected override bool ProcessDialogKey(Keys keyData)
         {

@@ -95,7 +95,9 @@ internal static class DialogInputs
     {
         var area = new Panel { AutoScroll = true, Width = width };
         area.Controls.Add(content);
-        area.Height = Math.Min(content.GetPreferredSize(Size.Empty).Height + 4, ScrollMaxHeight);
+        content.PerformLayout();
+        var height = Math.Max(content.Height, content.GetPreferredSize(new Size(width, 0)).Height);
+        area.Height = Math.Min(height + 4, ScrollMaxHeight);
         return area;
     }
 }
