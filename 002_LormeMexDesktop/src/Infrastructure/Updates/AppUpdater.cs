@@ -58,7 +58,7 @@ internal sealed class AppUpdater : IDisposable
     public static void StartSetup(string path)
     {
         AppLog.Info("Starting setup " + path);
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = false, Arguments = DisplayVersion });
+        Process.Start(new ProcessStartInfo(path) { UseShellExecute = false });
     }
 
     public void Dispose() => service?.Dispose();
