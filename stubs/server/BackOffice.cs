@@ -168,13 +168,19 @@ public sealed partial class BackOffice
                 name = user.Name,
                 print_mode = user.PrintMode,
                 currencys = Currencies(),
-                structure_min_tickets = user.MinTickets.Select(item => new { currency_id = item.CurrencyId, amount = item.Amount }),
-                structure_min_bets = user.MinBets.Select(item => new { currency_id = item.CurrencyId, min_lottery = item.MinLottery, min_animal = item.MinAnimal })
+                structure_min_tickets = MinTickets(user),
+                structure_min_bets = MinBets(user)
             });
         }
     }
 
     private object[][] Currencies() => data.Currencies.Select(currency => new object[] { currency.Id, currency.Code }).ToArray();
+
+    private static object MinTickets(UserData user) =>
+        user.MinTickets.Select(item => new { currency_id = item.CurrencyId, amount = item.Amount });
+
+    private static object MinBets(UserData user) =>
+        user.MinBets.Select(item => new { currency_id = item.CurrencyId, min_lottery = item.MinLottery, min_animal = item.MinAnimal });
 
     private IResult ValidateDevice(JsonObject body, UserData user)
     {
@@ -192,8 +198,8 @@ public sealed partial class BackOffice
             sales_parley = data.Structure.SalesParley,
             print_mode = user.PrintMode,
             currencys = Currencies(),
-            structure_min_tickets = user.MinTickets.Select(item => new { currency_id = item.CurrencyId, amount = item.Amount }),
-            structure_min_bets = user.MinBets.Select(item => new { currency_id = item.CurrencyId, min_lottery = item.MinLottery, min_animal = item.MinAnimal })
+            structure_min_tickets = MinTickets(user),
+            structure_min_bets = MinBets(user)
         });
     }
 
@@ -446,7 +452,7 @@ public sealed partial class BackOffice
         {
             ticket_id = ticket.Id,
             serial = ticket.Serial,
-            win_amount = ticket.Lines.Sum(line => line.WinAmount ?? 0),
+            win_amount = ticket.Won,
             currency = CurrencyCode(ticket.CurrencyId),
             win_detail = TicketText(ticket) + "Jugadas ganadoras\n" + Rule + "\n" + string.Concat(winning)
         });
@@ -537,8 +543,12 @@ public sealed partial class BackOffice
         return Json(new { time = Now.ToString("hh:mm tt", CultureInfo.InvariantCulture), data = products });
     }
 
+    /// <summary>Days are yyyy-MM-dd, so ordinal order is date order.</summary>
+    private static bool Within(string day, string from, string to) =>
+        string.CompareOrdinal(day, from) >= 0 && string.CompareOrdinal(day, to) <= 0;
+
     private IEnumerable<Ticket> Period(JsonObject body, UserData user, string from, string to) =>
-        SoldTickets(user).Where(ticket => string.CompareOrdinal(ticket.Date, Text(body, from)) >= 0 && string.CompareOrdinal(ticket.Date, Text(body, to)) <= 0);
+        SoldTickets(user).Where(ticket => Within(ticket.Date, Text(body, from), Text(body, to)));
 
     private decimal Commission(Line line) =>
         line.Amount * (line.Product.IsAnimal ? data.Structure.CommissionAnimal : data.Structure.CommissionLottery) / 100;
@@ -602,8 +612,7 @@ public sealed partial class BackOffice
         var from = Text(body, "from_date");
         var to = Text(body, "to_date");
         var sold = Period(body, user, "from_date", "to_date").ToList();
-        var paid = tickets.Where(ticket => ticket.Station == user.Id && ticket.Status == "paid"
-                                           && string.CompareOrdinal(ticket.PaidOn, from) >= 0 && string.CompareOrdinal(ticket.PaidOn, to) <= 0).ToList();
+        var paid = tickets.Where(ticket => ticket.Station == user.Id && ticket.Status == "paid" && Within(ticket.PaidOn, from, to)).ToList();
         return Json(new
         {
             name = data.Structure.Name,
@@ -614,11 +623,10 @@ public sealed partial class BackOffice
                 var animals = lines.Where(line => line.Product.IsAnimal).ToList();
                 var lotteries = lines.Except(animals).ToList();
                 var paidHere = paid.Where(ticket => ticket.CurrencyId == currency.Id).ToList();
-                var billsHere = bills.Where(bill => bill.Station == user.Id && bill.CurrencyId == currency.Id
-                                                    && string.CompareOrdinal(bill.Date, from) >= 0 && string.CompareOrdinal(bill.Date, to) <= 0).ToList();
+                var billsHere = bills.Where(bill => bill.Station == user.Id && bill.CurrencyId == currency.Id && Within(bill.Date, from, to)).ToList();
                 var sales = lines.Sum(line => line.Amount);
                 var commission = lines.Sum(Commission);
-                var paidSum = paidHere.Sum(ticket => ticket.Lines.Sum(line => line.WinAmount ?? 0));
+                var paidSum = paidHere.Sum(ticket => ticket.Won);
                 var billsSum = billsHere.Sum(bill => bill.Amount);
                 return new
                 {
@@ -638,7 +646,7 @@ public sealed partial class BackOffice
                     balance = sales - commission - paidSum - billsSum,
                     bills = billsHere.Select(bill => new { detail = bill.Detail, amount = bill.Amount, currency = currency.Code }),
                     send_money = Array.Empty<object>(),
-                    tickets_paid = paidHere.Select(ticket => new { tickets_lottery_id = ticket.Id, win_amount = ticket.Lines.Sum(line => line.WinAmount ?? 0) })
+                    tickets_paid = paidHere.Select(ticket => new { tickets_lottery_id = ticket.Id, win_amount = ticket.Won })
                 };
             })
         });

@@ -18,6 +18,9 @@ public sealed class Ticket
     public List<Line> Lines { get; } = [];
 
     public decimal Total => Lines.Sum(line => line.Amount);
+
+    /// <summary>What its winning lines pay.</summary>
+    public decimal Won => Lines.Sum(line => line.WinAmount ?? 0);
 }
 
 public sealed class Line

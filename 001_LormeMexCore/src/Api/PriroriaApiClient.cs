@@ -19,6 +19,7 @@ namespace LormeMex.Core.Api
     public sealed class PriroriaApiClient : IDisposable
     {
         private static readonly string[] MessageFields = { "msg", "message", "error" };
+        private static readonly JsonSerializer Serializer = JsonSerializer.Create(PriroriaJson.Settings);
 
         private readonly HttpClient httpClient;
         private string accessToken;
@@ -138,7 +139,7 @@ namespace LormeMex.Core.Api
             }
             try
             {
-                return token.ToObject<T>(JsonSerializer.Create(PriroriaJson.Settings));
+                return token.ToObject<T>(Serializer);
             }
             catch (Exception exception) when (exception is JsonException || exception is ArgumentException || exception is FormatException)
             {
