@@ -29,6 +29,8 @@ public class ReplenishPlanTests
         Assert.Equal([1], plan.TargetsFor(plan.Lines[0]).Select(group => group.Product.Id));
         Assert.Equal([3], plan.TargetsFor(plan.Lines[1]).Select(group => group.Product.Id));
         Assert.Empty(plan.TargetsForRaffle(99));
+        var gone = new ReplenishPlan([new TicketDetailLine { RaffleId = 50, Number = "05", Modality = 1, ProductId = 5, ProductModality = 3 }], Catalogue);
+        Assert.Empty(gone.TargetsFor(gone.Lines[0]));
         Assert.Equal([(10, "R10"), (30, "R30")], plan.SourceRaffles);
     }
 

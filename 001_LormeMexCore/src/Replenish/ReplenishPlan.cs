@@ -114,7 +114,7 @@ public sealed class ReplenishPlan
         // Prefers the catalogue modality of the source product, then the line's product modality,
         // then the bet modality.
         var sourceProductModality = source.ProductId is { } productId
-            ? products.FirstOrDefault(product => product.Id == productId)?.Modality ?? source.Modality
+            ? products.FirstOrDefault(product => product.Id == productId)?.Modality ?? source.ProductModality ?? source.Modality
             : source.ProductModality ?? source.Modality;
         var exactProduct = source.ProductId == target.Id;
         if (IsAnimalModality(sourceProductModality))
