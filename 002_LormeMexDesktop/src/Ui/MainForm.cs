@@ -294,8 +294,14 @@ namespace LormeMex.Desktop.Ui
 
         private async Task RefreshSessionAsync()
         {
-            // Only a non-empty ticket needs confirmation. A refresh does not check TicketLocked,
-            // because clearing a locked ticket is the documented way out.
+            // While a sale is processing, the refresh is ignored, as a clear is. Only a non-empty
+            // ticket needs confirmation. A refresh does not check TicketLocked, because clearing a
+            // locked ticket is the documented way out.
+            if (saleFlow.IsProcessing)
+            {
+                return;
+            }
+
             if (!ticket.IsEmpty)
             {
                 bool proceed = Alerts.Confirm(

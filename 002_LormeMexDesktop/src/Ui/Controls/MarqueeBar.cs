@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
@@ -33,12 +34,19 @@ internal sealed class MarqueeBar : Control
     public void SetAlerts(IReadOnlyList<string> alerts)
     {
         text = string.Join(Separator, alerts);
-        // Visible reads back false while any parent is hidden, so the timer then stays off as
-        // well. An empty list hides the bar and stops the timer.
+        // Visible reads back false while any parent is hidden, so the timer then stays off until
+        // OnVisibleChanged starts it. An empty list hides the bar and stops the timer.
         Visible = alerts.Count > 0;
         positionPercent = StartPercent;
         timer.Enabled = Visible;
         Invalidate();
+    }
+
+    protected override void OnVisibleChanged(EventArgs e)
+    {
+        base.OnVisibleChanged(e);
+        // Also raised when a parent shows or hides, so the bar scrolls only while it is seen.
+        timer.Enabled = Visible;
     }
 
     protected override void OnPaint(PaintEventArgs e)

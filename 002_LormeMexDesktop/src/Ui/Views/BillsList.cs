@@ -60,6 +60,19 @@ internal sealed class BillsList : ScrollableControl
         base.OnMouseClick(e);
     }
 
+    /// <summary>A scroll moves the drawn pixels, the header strip with them, so the list is drawn anew.</summary>
+    protected override void OnScroll(ScrollEventArgs se)
+    {
+        base.OnScroll(se);
+        Invalidate();
+    }
+
+    protected override void OnMouseWheel(MouseEventArgs e)
+    {
+        base.OnMouseWheel(e);
+        Invalidate();
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var graphics = e.Graphics;
@@ -80,6 +93,8 @@ internal sealed class BillsList : ScrollableControl
             return;
         }
 
+        // Rows scrolled up pass under the header strip, so they are clipped to the area below it.
+        graphics.SetClip(new Rectangle(0, HeaderHeight, ClientSize.Width, ClientSize.Height - HeaderHeight));
         graphics.TranslateTransform(AutoScrollPosition.X, AutoScrollPosition.Y);
         using var divider = new Pen(Theme.Slate800);
 
@@ -142,9 +157,12 @@ internal sealed class BillsList : ScrollableControl
             row.Top + (row.Height - DeleteSize) / 2, DeleteSize, DeleteSize);
     }
 
-    /// <summary>Index of the delete button under the pointer, or -1.</summary>
+    /// <summary>Index of the delete button under the pointer, or -1. The header hides the rows below it.</summary>
     private int DeleteHit(Point location)
     {
+        if (location.Y < HeaderHeight)
+            return -1;
+
         var content = new Point(location.X - AutoScrollPosition.X, location.Y - AutoScrollPosition.Y);
         for (var i = 0; i < bills.Count; i++)
         {
