@@ -17,9 +17,9 @@ namespace LormeMex.Core.Lotteries
         private IReadOnlyList<Product> products = new List<Product>();
 
         /// <summary>
-        /// "A" equals AllTurns and means that no turn filter is applied.
+        /// AllTurns means that no turn filter is applied.
         /// </summary>
-        public string Turn { get; private set; } = "A";
+        public string Turn { get; private set; } = AllTurns;
         public IReadOnlyList<RaffleBoardItem> Items { get; private set; } = new List<RaffleBoardItem>();
         public string HighlightedKey { get; private set; }
 

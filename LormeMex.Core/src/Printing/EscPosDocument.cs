@@ -22,8 +22,8 @@ public static class EscPosDocument
         if (!payload.EndsWith("\n", StringComparison.Ordinal))
             commands.Add(LineFeed);
 
-        // Clamped to 0..15 whatever the settings hold.
-        var feedLines = Math.Max(0, Math.Min(settings.FeedLines, 15));
+        // Clamped to 0..MaxFeedLines whatever the settings hold.
+        var feedLines = Math.Max(0, Math.Min(settings.FeedLines, PrinterSettings.MaxFeedLines));
         for (var feedLine = 0; feedLine < feedLines; feedLine++)
             commands.Add(LineFeed);
 

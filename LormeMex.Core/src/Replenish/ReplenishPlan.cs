@@ -74,9 +74,9 @@ public sealed class ReplenishPlan
             if (raffle is null) continue;
             // Two digits are a terminal and three a triple. Only an explicit false blocks; a null
             // flag allows the bet.
-            if (line.Source.Number.Length == 2 && raffle.SalesTerminal == false)
+            if (line.Source.Number.Length == PlayGenerators.TerminalLength && raffle.SalesTerminal == false)
                 return new SalesValidationError("Este sorteo no permite jugar terminales.", raffle.ShortName);
-            if (line.Source.Number.Length == 3 && raffle.SalesTriple == false)
+            if (line.Source.Number.Length == PlayGenerators.TripleLength && raffle.SalesTriple == false)
                 return new SalesValidationError("Este sorteo no permite jugar triples.", raffle.ShortName);
         }
 
@@ -84,7 +84,7 @@ public sealed class ReplenishPlan
         {
             // Without a retarget, both the short and the full name fall back to the source raffle
             // name.
-            var target = line.TargetRaffleId == 0 ? null : FindRaffle(line.TargetRaffleId);
+            var target = line.TargetRaffleId == ReplenishLine.KeepOriginalRaffle ? null : FindRaffle(line.TargetRaffleId);
             ticket.AddReplenishedBet(
                 line.EffectiveRaffleId,
                 target?.ShortName ?? line.Source.RaffleName,

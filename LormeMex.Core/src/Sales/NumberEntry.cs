@@ -18,7 +18,7 @@ namespace LormeMex.Core.Sales
         public static IReadOnlyList<string> PlayableNumbers(string? text)
         {
             // Only 2- or 3-digit parts are kept; "1.23.4567" yields just "23".
-            return Sanitize(text).Split('.').Where(item => item.Length is 2 or 3).ToList();
+            return Sanitize(text).Split('.').Where(item => item.Length is PlayGenerators.TerminalLength or PlayGenerators.TripleLength).ToList();
         }
     }
 }

@@ -32,14 +32,14 @@ namespace LormeMex.Core.Sales
         }
 
         public static bool IsValidPermutationInput(string digits) =>
-            digits != null && digits.Length is >= 3 and <= 6 && digits.All(char.IsDigit);
+            digits != null && digits.Length is >= MinPermutationDigits and <= MaxPermutationDigits && digits.All(char.IsDigit);
 
         public static bool IsValidSeriesInput(string digits) =>
-            digits != null && digits.Length == 2 && digits.All(char.IsDigit);
+            digits != null && digits.Length == SeriesDigits && digits.All(char.IsDigit);
 
         private static void Permute(char[] pool, List<char> current, Dictionary<char, int> used, List<string> results)
         {
-            if (current.Count == 3)
+            if (current.Count == TripleLength)
             {
                 results.Add(new string(current.ToArray()));
                 return;
