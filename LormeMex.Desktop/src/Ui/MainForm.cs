@@ -32,23 +32,23 @@ namespace LormeMex.Desktop.Ui
         private readonly SalesTicket ticket = new SalesTicket();
         private readonly WildcardPicker wildcardPicker = new WildcardPicker();
         private readonly AnimalPicker animalPicker = new AnimalPicker();
-        private readonly System.Windows.Forms.Timer clockTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        private readonly System.Windows.Forms.Timer clockTimer = new System.Windows.Forms.Timer { Interval = ClockIntervalMs };
         private readonly HeaderBar header = new HeaderBar { Dock = DockStyle.Top };
         private readonly MarqueeBar marquee = new MarqueeBar { Dock = DockStyle.Top };
         private readonly ProductBar productBar = new ProductBar { Dock = DockStyle.Top };
         private readonly RafflePanel rafflePanel = new RafflePanel { Dock = DockStyle.Left };
         private readonly ActionGrid actionGrid = new ActionGrid { Dock = DockStyle.Top };
-        private readonly Panel actionGridSpacer = new Panel { Dock = DockStyle.Top, Height = 16, BackColor = Theme.Slate50 };
+        private readonly Panel actionGridSpacer = new Panel { Dock = DockStyle.Top, Height = ActionGridGapPx, BackColor = Theme.Slate50 };
         private readonly EmptyState emptyState = new EmptyState { Dock = DockStyle.Fill };
         private readonly LotteryEntryPanel lotteryPanel = new LotteryEntryPanel { Dock = DockStyle.Fill, Visible = false };
         private readonly AnimalEntryPanel animalPanel = new AnimalEntryPanel { Dock = DockStyle.Fill, Visible = false };
         private readonly TicketPanel ticketPanel = new TicketPanel { Dock = DockStyle.Right };
-        private readonly Panel mainArea = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Slate50, Padding = new Padding(8) };
+        private readonly Panel mainArea = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Slate50, Padding = new Padding(MainAreaPaddingPx) };
         private readonly WinnersView winnersView = new WinnersView { Dock = DockStyle.Fill, Visible = false };
         private readonly BillsView billsView = new BillsView { Dock = DockStyle.Fill, Visible = false };
         private readonly ReplenishView replenishView = new ReplenishView { Dock = DockStyle.Fill, Visible = false };
         private readonly PrintFlow printFlow;
-        private readonly System.Windows.Forms.Timer connectionTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        private readonly System.Windows.Forms.Timer connectionTimer = new System.Windows.Forms.Timer { Interval = ConnectionCheckMs };
         private readonly SaleFlow saleFlow;
         private readonly TicketOperationsFlow ticketOperations;
         private readonly ReportsFlow reportsFlow;
@@ -112,7 +112,7 @@ namespace LormeMex.Desktop.Ui
 
             // The 16 px subtracted equals mainArea's 8 px left plus 8 px right padding, so the
             // grid lays out in the width it actually gets.
-            mainArea.Resize += (_, _) => actionGrid.Height = actionGrid.PreferredHeight(mainArea.ClientSize.Width - ActionGridGapPx);
+            mainArea.Resize += (_, _) => actionGrid.Height = actionGrid.PreferredHeight(mainArea.ClientSize.Width - 2 * MainAreaPaddingPx);
 
             // Raffles on the left, sales content beside them.
             Panel body = new Panel { Dock = DockStyle.Fill };
@@ -791,8 +791,8 @@ namespace LormeMex.Desktop.Ui
         {
             // wildcards is null when no selected raffle has modality 2 or no modality-2 product
             // carries a wildcard set.
-            List<LotteryNumber> wildcards = raffleBoard.SelectedRaffles.Any(raffle => raffle.Modality == 2)
-                ? productSelection.Selected.FirstOrDefault(product => product.Modality == 2)?.Wildcard?.Numbers
+            List<LotteryNumber> wildcards = raffleBoard.SelectedRaffles.Any(raffle => raffle.Modality == (int)ProductKind.StylizedLottery)
+                ? productSelection.Selected.FirstOrDefault(product => product.Modality == (int)ProductKind.StylizedLottery)?.Wildcard?.Numbers
                 : null;
             // The reference check skips rebuilding the images when the same list is already shown.
             if (!force && ReferenceEquals(wildcards, shownWildcards))
@@ -1081,9 +1081,7 @@ namespace LormeMex.Desktop.Ui
             Alerts.Message(
                 this,
                 "Ticket bloqueado",
-                "La venta anterior no se pudo confirmar, por eso el ticket no se puede modificar. " +
-                "Vuelva a procesarlo sin cambios (F4) o revise el último ticket procesado con el botón Último. " +
-                "Si refresca la taquilla (↻), el ticket se limpia.",
+                SaleFlow.TicketLockedMessage,
                 DialogIcon.Warning);
             return true;
         }

@@ -25,7 +25,7 @@ internal sealed class RafflePanel : Control
         ("M", "M", "Mañana", Theme.Blue600),
         ("T", "T", "Tarde", Theme.Amber600),
         ("N", "N", "Noche", Theme.Slate600),
-        ("A", "TD", "Todos", Theme.Emerald600),
+        (RaffleBoard.AllTurns, "TD", "Todos", Theme.Emerald600),
     };
 
     private readonly List<(string Turn, PillButton Button, Color Active)> turnButtons = new();

@@ -19,7 +19,7 @@ internal sealed class PrinterSetupForm : Form
     private readonly RadioButton directMode = new RadioButton { Text = "Directa a impresora térmica (ESC/POS, recomendado)", AutoSize = true };
     private readonly RadioButton driverMode = new RadioButton { Text = "Usar controlador de Windows (cualquier impresora)", AutoSize = true };
     private readonly CheckBox cutPaper = new CheckBox { Text = "Cortar el papel al terminar el ticket", AutoSize = true };
-    private readonly NumericUpDown feedLines = new NumericUpDown { Minimum = 0, Maximum = 15, Width = 60 };
+    private readonly NumericUpDown feedLines = new NumericUpDown { Minimum = 0, Maximum = PrinterSettings.MaxFeedLines, Width = 60 };
 
     private PrinterSetupForm(PrinterSettings current)
     {
@@ -48,7 +48,7 @@ internal sealed class PrinterSetupForm : Form
         cutPaper.Checked = current.CutPaper;
         // NumericUpDown throws when Value is outside Minimum..Maximum, so a stored value is
         // clamped first: 20 becomes 15, -3 becomes 0.
-        feedLines.Value = Math.Max(0, Math.Min(current.FeedLines, 15));
+        feedLines.Value = Math.Max(0, Math.Min(current.FeedLines, PrinterSettings.MaxFeedLines));
 
         // Paper cutting only applies to direct mode. Disabling the box keeps its checked value,
         // and ReadSettings still reads it in driver mode.

@@ -98,7 +98,7 @@ internal static class ResultsDialog
     {
         // Each column gets half the width, with blocks 6px narrower. For example, 800 gives 400px
         // columns and 394px blocks; integer division drops an odd pixel.
-        var columnWidth = totalWidth / 2 - 6; // 6px = the gap between columns
+        var columnWidth = totalWidth / 2 - BlockGapPx;
 
         // Lotteries go left and animals right. An empty side still shows its title.
         return new TableLayoutPanel

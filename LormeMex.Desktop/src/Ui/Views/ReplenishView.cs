@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using LormeMex.Core.Lotteries;
 using LormeMex.Core.Replenish;
 using LormeMex.Core.Sales;
 using LormeMex.Desktop.Ui.Controls;
@@ -416,7 +417,7 @@ namespace LormeMex.Desktop.Ui.Views
             {
                 // Other modalities show DisplayName alone. A wildcard "ABCDE" gives "12 - ABC", a
                 // shorter one is kept whole, and a null one gives "12 - ".
-                if (line.Source.Modality != 2)
+                if (line.Source.Modality != (int)ProductKind.StylizedLottery)
                     return line.DisplayName;
                 var wildcard = line.Source.WildcardName ?? string.Empty;
                 return line.DisplayName + " - " + (wildcard.Length > WildcardNameLength ? wildcard.Substring(0, WildcardNameLength) : wildcard);

@@ -179,9 +179,9 @@ namespace LormeMex.Desktop.Ui.Views
         {
             (Color fill, Color ink) = status switch
             {
-                "paid" or "winner" => (Theme.Emerald100, Theme.Emerald700),
-                "pending" => (Theme.Amber100, Theme.Amber700),
-                "annulled" or "deleted" => (Theme.Red100, Theme.Red700),
+                TicketStatusNames.Paid or TicketStatusNames.Winner => (Theme.Emerald100, Theme.Emerald700),
+                TicketStatusNames.Pending => (Theme.Amber100, Theme.Amber700),
+                TicketStatusNames.Annulled or TicketStatusNames.Deleted => (Theme.Red100, Theme.Red700),
                 _ => (Theme.Blue100, Theme.Blue700),
             };
             Font badge = Theme.Sans(11f, FontStyle.Bold);
