@@ -150,7 +150,7 @@ internal sealed class SaleFlow
     {
         ticket.ApplyAvailability(result.Availability);
 
-        // AcceptedLimited always carries the server-side ticket id to confirm or reverse.
+        // A Limited sale always carries the server-side ticket id to confirm or reverse.
         var ticketId = result.TicketId!.Value;
 
         if (!SaleDialogs.ConfirmLimitedSale(owner, ticket.Lines))

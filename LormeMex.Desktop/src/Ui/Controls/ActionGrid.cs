@@ -16,7 +16,7 @@ internal sealed class ActionGrid : Control
     /// Array order is the on-screen order, filled row by row. Caption is only the hint text drawn
     /// on the button, and this class binds no keys.
     /// </summary>
-    private static readonly (OperationKind Kind, string Text, string Caption, Color Text2)[] Actions =
+    private static readonly (OperationKind Kind, string Text, string Caption, Color TextColor)[] Actions =
     [
         (OperationKind.Replenish, "Reponer", "Alt+R", Theme.Blue400),
         (OperationKind.Delete, "Eliminar", "Alt+B", Theme.Red400),

@@ -56,7 +56,7 @@ internal sealed class HeaderBar : Control
         {
             Height = PillHeight,
             Width = 84,
-            IconSize = SideMargin,
+            IconSize = 16,
         };
         // The menu's left edge is 160 px left of the button's right edge and 4 px below the
         // button. With the button 84 wide, that is x = -76, so the menu hangs down and to the
@@ -225,7 +225,7 @@ internal sealed class HeaderBar : Control
 
         // The text starts 8 px in, and the extra 16 leaves 8 px on each side. The pill is 28 high
         // with radius 12.
-        var width = sizes.Sum(size => size.Width) + SideMargin;
+        var width = sizes.Sum(size => size.Width) + 16;
         Drawing.FillRounded(graphics, new RectangleF(left, (Height - 28) / 2f, width, 28), 12, Theme.Slate800, Theme.Slate700);
 
         var x = left + 8;
@@ -250,11 +250,11 @@ internal sealed class HeaderBar : Control
         var value = TextRenderer.MeasureText(graphics, email, userFont, Size.Empty, TextFormatFlags.NoPadding);
         // The extra 24 splits into 8 px before the label, 8 px between label and value, and 8 px
         // after the value.
-        var width = label.Width + value.Width + PillHeight;
+        var width = label.Width + value.Width + 24;
         Drawing.FillRounded(graphics, new RectangleF(left, (Height - 22) / 2f, width, 22), 11, UserPillFill, Theme.Slate700);
 
         TextRenderer.DrawText(graphics, "USUARIO", userLabelFont, new Point(left + 8, (Height - label.Height) / 2), Theme.Slate400, TextFormatFlags.NoPadding);
-        TextRenderer.DrawText(graphics, email, userFont, new Point(left + SideMargin + label.Width, (Height - value.Height) / 2), Theme.Emerald400, TextFormatFlags.NoPadding);
+        TextRenderer.DrawText(graphics, email, userFont, new Point(left + 16 + label.Width, (Height - value.Height) / 2), Theme.Emerald400, TextFormatFlags.NoPadding);
     }
 
     private void PaintClock(Graphics graphics)

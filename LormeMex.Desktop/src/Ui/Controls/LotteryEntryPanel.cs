@@ -142,13 +142,13 @@ internal sealed class LotteryEntryPanel : Control
         // At width 800 both halves are 320, so number is 280 and amount is 200.
         int numberWidth = Math.Min(280, (width - 160) / 2);
         int amountWidth = Math.Min(200, (width - 160) / 2);
-        // The row is number + amount + the play button (KeypadTop, 110 wide) + two 12px gaps. At
-        // width 800 that is 614, so rowLeft is 93.
-        int rowLeft = (width - (numberWidth + amountWidth + KeypadTop + 24)) / 2;
+        // The row is number + amount + the play button (110 wide) + two 12px gaps. At width 800
+        // that is 614, so rowLeft is 93.
+        int rowLeft = (width - (numberWidth + amountWidth + 110 + 24)) / 2;
         numberInput.SetBounds(rowLeft, InputRowTop, numberWidth, InputHeight);
         amountInput.SetBounds(numberInput.Right + 12, InputRowTop, amountWidth, InputHeight);
         // The play button is 110 x 40, placed at 40 + 7 so it sits centred on the 55px input row.
-        playButton.SetBounds(amountInput.Right + 12, InputRowTop + (InputHeight - InputRowTop) / 2, KeypadTop, InputRowTop);
+        playButton.SetBounds(amountInput.Right + 12, InputRowTop + (InputHeight - 40) / 2, 110, 40);
 
         // Two columns split the width after 48px of margins. At width 800 each is 376, the keypad
         // is 300 wide starting at 54, and keys are (300 - 16) / 3 = 94 wide.
@@ -165,7 +165,7 @@ internal sealed class LotteryEntryPanel : Control
 
         // The grid fills the second column, down to 8px above the bottom. Its height is never
         // negative.
-        wildcards.SetBounds(16 + KeyGap * 2 + panelWidth, KeypadTop, panelWidth, Math.Max(0, Height - KeypadTop - 8));
+        wildcards.SetBounds(32 + panelWidth, KeypadTop, panelWidth, Math.Max(0, Height - KeypadTop - 8));
         base.OnLayout(levent);
     }
 

@@ -11,7 +11,7 @@ namespace LormeMex.Desktop.Ui.Controls
     {
         public const int TileHeight = 44;
         private const int MinTileWidth = 80;
-        private const int Padding4 = 4;
+        private const int ContentPadding = 4;
         private const float SelectedImageOpacity = 0.5f;
 
         private Image logo;
@@ -83,7 +83,7 @@ namespace LormeMex.Desktop.Ui.Controls
                 graphics.SetClip(path);
             }
 
-            var content = Rectangle.Inflate(ClientRectangle, -Padding4, -Padding4);
+            var content = Rectangle.Inflate(ClientRectangle, -ContentPadding, -ContentPadding);
             if (logo != null) {
                 // A selected tile draws its logo at half opacity.
                 Drawing.DrawImageContained(graphics, logo, content, selected ? SelectedImageOpacity : 1f);
@@ -107,14 +107,14 @@ namespace LormeMex.Desktop.Ui.Controls
 
         private int PreferredWidth()
         {
-            const int contentHeight = TileHeight - Padding4 * 2;
+            const int contentHeight = TileHeight - ContentPadding * 2;
             // Content height is 44 − 8 = 36. A 200×100 logo scales to 72, giving width 80. A
             // 400×100 logo gives 144 + 8 = 152. A name is capped at 160, giving at most 168. No
             // tile is narrower than 80.
             var contentWidth = logo != null
                 ? (int)Math.Ceiling(logo.Width * ((float)contentHeight / logo.Height))
                 : Math.Min(TextRenderer.MeasureText(Product.Name, Font).Width, 160);
-            return Math.Max(MinTileWidth, contentWidth + Padding4 * 2);
+            return Math.Max(MinTileWidth, contentWidth + ContentPadding * 2);
         }
     }
 }

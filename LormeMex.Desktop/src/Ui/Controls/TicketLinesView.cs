@@ -174,7 +174,7 @@ internal sealed class TicketLinesView : ScrollableControl
         Drawing.Text(graphics, description, rowFont,
             new Rectangle(textLeft, bounds.Top, descriptionSize.Width + 2, bounds.Height), Color.White, flags);
 
-        // Chance (modality 2) lines also show the wildcard next to it.
+        // Stylized lottery (modality 2) lines also show the wildcard next to it.
         if (line.Modality == (int)Core.Lotteries.ProductKind.StylizedLottery)
         {
             Drawing.Text(graphics, Truncate(line.WildcardName, WildcardNameMaxLength), rowFont,

@@ -12,12 +12,6 @@ namespace LormeMex.Desktop.Ui.Views
     // Agregar Gasto.
     internal sealed class BillsView : Panel
     {
-        /// <summary>
-        /// Bottom bar height is set inline where the bar is built; this value is not read in the
-        /// shown code.
-        /// </summary>
-        private const int ButtonBarHeight = 48;
-
         private readonly BillsList list = new BillsList { Dock = DockStyle.Fill };
 
         private readonly Label countLabel = new Label
