@@ -14,7 +14,7 @@ namespace LormeMex.Core.Assets
         /// their query still get different files. The extension is kept only for the listed image
         /// types; anything else gets ".img".
         /// </summary>
-        public static string For(System.Uri uri)
+        public static string For(Uri uri)
         {
             using (var sha = SHA256.Create())
             {

@@ -21,6 +21,6 @@ namespace LormeMex.Core.Bills
     {
         public string Msg { get; set; }
 
-        public System.Collections.Generic.List<Bill> Bills { get; set; }
+        public List<Bill> Bills { get; set; }
     }
 }

@@ -85,7 +85,7 @@ namespace LormeMex.Core.Bills
         /// </summary>
         private static IReadOnlyList<Bill> RequireOk(BillsResponse response, string endpoint)
         {
-            if (!string.Equals(response.Msg, OkMessage, System.StringComparison.OrdinalIgnoreCase)
+            if (!string.Equals(response.Msg, OkMessage, StringComparison.OrdinalIgnoreCase)
                 || response.Bills == null)
             {
                 throw new PriroriaApiException(

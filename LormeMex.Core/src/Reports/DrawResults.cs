@@ -73,7 +73,7 @@ namespace LormeMex.Core.Reports
                 .Concat(products.Where(product => product.IsAnimal));
         }
 
-        public static string Build(DrawResults results, System.DateTime date, bool showInColumns)
+        public static string Build(DrawResults results, DateTime date, bool showInColumns)
         {
             var text = new StringBuilder();
             text.Append(SpanishDate.Long(date)).Append('\n');

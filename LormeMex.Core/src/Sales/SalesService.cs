@@ -40,8 +40,8 @@ namespace LormeMex.Core.Sales
                 case LimitedCode:
                     // Lines listed here get lowered availability; a Limited sale still creates a
                     // ticket that needs confirming or reversing.
-                    var availability = JsonConvert.DeserializeObject<System.Collections.Generic.List<SaleAvailability>>(ZlibBase64.Decompress(response.Negados ?? string.Empty))
-                        ?? new System.Collections.Generic.List<SaleAvailability>();
+                    var availability = JsonConvert.DeserializeObject<List<SaleAvailability>>(ZlibBase64.Decompress(response.Negados ?? string.Empty))
+                        ?? new List<SaleAvailability>();
                     return new SaleResult(SaleOutcome.Limited, RequireTicketId(response), ReadTicketText(response), availability);
                 case NoneAvailableCode:
                     return new SaleResult(SaleOutcome.NoneAvailable);
@@ -61,7 +61,7 @@ namespace LormeMex.Core.Sales
                 cancellationToken).ConfigureAwait(false);
             // Returns null on success, otherwise the server's message or a fixed fallback. The
             // status is compared ignoring case.
-            return string.Equals(status.Status, ConfirmedStatus, System.StringComparison.OrdinalIgnoreCase)
+            return string.Equals(status.Status, ConfirmedStatus, StringComparison.OrdinalIgnoreCase)
                 ? null
                 : status.Msg ?? "No se pudo confirmar la jugada.";
         }
@@ -79,10 +79,10 @@ namespace LormeMex.Core.Sales
         /// Key names and order make up both the wire format and the SaleRequest signature; changing
         /// them changes every request id.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<System.Collections.Generic.Dictionary<string, object?>> BuildBets(
+        public static IReadOnlyList<Dictionary<string, object?>> BuildBets(
             SalesTicket ticket)
         {
-            return ticket.Lines.Select(line => new System.Collections.Generic.Dictionary<string, object?>
+            return ticket.Lines.Select(line => new Dictionary<string, object?>
             {
                 ["i"] = line.Index,
                 ["c"] = line.RaffleId,

@@ -119,7 +119,7 @@ namespace LormeMex.Core.Sales
         /// <summary>
         /// Adds a two-digit line for each three-digit lottery line: "345" gives "45".
         /// </summary>
-        public SalesValidationError? AddTerminals(decimal amount, System.Func<int, Raffle?> findRaffle)
+        public SalesValidationError? AddTerminals(decimal amount, Func<int, Raffle?> findRaffle)
         {
             // Snapshot taken first so the terminals inserted below are not treated as triples.
             var triples = lines.Where(line => !line.IsAnimal && line.Number.Length == PlayGenerators.TripleLength).ToList();

@@ -26,8 +26,8 @@ namespace LormeMex.Core.Updates
         public UpdateKind Kind { get; }
         public Version Version { get; }
         public Uri SetupUri { get; }
-        public String Sha256 { get; }
-        public String Notes { get; }
+        public string Sha256 { get; }
+        public string Notes { get; }
     }
 
     /// <summary>
