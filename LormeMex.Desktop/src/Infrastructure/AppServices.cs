@@ -41,7 +41,7 @@ internal sealed class AppServices : IDisposable
         Updater = new AppUpdater(settings.UpdateManifestUri);
         // The channel gets a factory for its transport instead of an instance, built from the
         // cable URL and origin.
-        Notifications = new NotifyChannelClient(() => new WebSocket4NetTransport(settings.CableUri, settings.CableOrigin), null);
+        Notifications = new NotifyChannelClient(() => new WebSocket4NetTransport(settings.CableUri, settings.CableOrigin));
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using LormeMex.Core.Errors;
 using LormeMex.Core.Session;
@@ -83,7 +84,7 @@ internal sealed class LoginForm : Form
     /// <summary>The session and its lotteries once the login succeeded.</summary>
     public LoginResult? Result { get; private set; }
 
-    private async System.Threading.Tasks.Task LoginAsync()
+    private async Task LoginAsync()
     {
         var address = email.Text.Trim();
         if (address.Length == 0 || password.Text.Length == 0)

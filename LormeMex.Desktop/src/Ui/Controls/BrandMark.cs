@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-using LormeMex.Desktop.Ui;
-
 namespace LormeMex.Desktop.Ui.Controls;
 
 /// <summary>

@@ -84,7 +84,7 @@ internal sealed class GroupedComboBox : ComboBox
     {
         // Marking the wheel event handled stops the closed box from stepping its selection. Once
         // the list is open, the wheel scrolls it as usual.
-        if (!DroppedDown && e is System.Windows.Forms.HandledMouseEventArgs hme)
+        if (!DroppedDown && e is HandledMouseEventArgs hme)
         {
             hme.Handled = true;
             return;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using LormeMex.Core.Lotteries;
 using LormeMex.Desktop.Infrastructure;
@@ -44,7 +45,6 @@ internal sealed class ImageTileGrid : Control, IMessageFilter
     {
         get => minTileSize;
         set
-
         {
             if (value == minTileSize) return;
             minTileSize = value;
@@ -54,7 +54,7 @@ internal sealed class ImageTileGrid : Control, IMessageFilter
 
     public int FixedColumns { get; set; }
 
-    public void SetItems(IReadOnlyList<LotteryNumber> numbers, Func<LotteryNumber, System.Threading.Tasks.Task<Image>> imageProvider, Func<LotteryNumber, bool> selectedPredicate)
+    public void SetItems(IReadOnlyList<LotteryNumber> numbers, Func<LotteryNumber, Task<Image>> imageProvider, Func<LotteryNumber, bool> selectedPredicate)
     {
         // Bumping the generation first makes image loads still pending from earlier calls drop
         // their results.
@@ -302,7 +302,7 @@ internal sealed class ImageTileGrid : Control, IMessageFilter
     /// This is async void, so every failure must be caught here, or it would surface on the UI
     /// thread. The await resumes on the caller's UI context.
     /// </summary>
-    async void LoadImage(LotteryNumber item, Func<LotteryNumber, System.Threading.Tasks.Task<Image>> imageProvider, int requestGeneration)
+    async void LoadImage(LotteryNumber item, Func<LotteryNumber, Task<Image>> imageProvider, int requestGeneration)
     {
         try
         {

@@ -46,14 +46,13 @@ internal sealed class LabeledInput : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        Graphics graphics = e.Graphics;
         // The half-pixel inset keeps the anti-aliased 1px border inside the control.
         var rect = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
         const float radius = 12;
         Color fill = Theme.Slate300;
         // The emerald border is drawn only while the text box has focus.
         Color? border = Input.Focused ? Theme.Emerald500 : null;
-        Drawing.FillRounded(graphics, rect, radius, fill, border);
+        Drawing.FillRounded(e.Graphics, rect, radius, fill, border);
         TextRenderer.DrawText(
             e.Graphics,
             caption,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using LormeMex.Core.Lotteries;
 using LormeMex.Core.Sales;
@@ -107,7 +108,7 @@ internal sealed class LotteryEntryPanel : Control
 
     public TextBox AmountBox => amountInput.Input;
 
-    public void ShowWildcards(IReadOnlyList<LotteryNumber> signs, Func<LotteryNumber, System.Threading.Tasks.Task<Image>> imageProvider, Func<LotteryNumber, bool> isSelected)
+    public void ShowWildcards(IReadOnlyList<LotteryNumber> signs, Func<LotteryNumber, Task<Image>> imageProvider, Func<LotteryNumber, bool> isSelected)
     {
         // A null or empty list hides the grid and leaves its previous items in place.
         bool shown = signs is not null && signs.Count > 0;

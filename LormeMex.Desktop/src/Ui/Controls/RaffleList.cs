@@ -212,7 +212,7 @@ namespace LormeMex.Desktop.Ui.Controls
             if (selected) {
                 fill = aggregate ? Theme.EmeraldTint : Theme.Emerald600;
                 border = Theme.Emerald500;
-                text = aggregate ? Theme.Emerald700 : System.Drawing.Color.White;
+                text = aggregate ? Theme.Emerald700 : Color.White;
             }
             else {
                 fill = hovered ? Theme.Slate400 : Theme.Slate300;
@@ -220,8 +220,7 @@ namespace LormeMex.Desktop.Ui.Controls
                 text = Theme.Slate600;
             }
 
-            var outer = (RectangleF)bounds;
-            Drawing.FillRounded(graphics, outer, 6, fill, border);
+            Drawing.FillRounded(graphics, bounds, 6, fill, border);
 
             if (Focused && item.Key == board.HighlightedKey) {
                 // A second, thicker ring marks the keyboard position.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
@@ -141,7 +142,7 @@ namespace LormeMex.Desktop.Ui.Dialogs
         /// </para>
         /// </summary>
         public static string[] Prompt(IWin32Window owner, string title,
-            System.Collections.Generic.IReadOnlyList<PromptField> fields, string confirmText,
+            IReadOnlyList<PromptField> fields, string confirmText,
             Func<string[], string> validate = null, Func<string[], Task<string>> validateAsync = null,
             string text = null)
         {
@@ -149,7 +150,7 @@ namespace LormeMex.Desktop.Ui.Dialogs
             using (var dialog = new DarkDialog(title, text, DialogIcon.None, width: ContentWidth))
             {
                 // Inputs follow the order of fields, so values[i] always belongs to fields[i].
-                var inputs = new System.Collections.Generic.List<TextBox>(fields.Count);
+                var inputs = new List<TextBox>(fields.Count);
                 foreach (var field in fields)
                 {
                     inputs.Add(DialogInputs.Text(field, dialog.ContentWidth));

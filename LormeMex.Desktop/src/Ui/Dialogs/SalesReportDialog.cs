@@ -4,6 +4,7 @@ using LormeMex.Desktop.Ui.Controls;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace LormeMex.Desktop.Ui.Dialogs;
@@ -17,7 +18,7 @@ internal static class SalesReportDialog
     /// closes. The method returns true only when the dialog ends with OK.
     /// </summary>
     public static bool AskQuery(IWin32Window owner, DateTime today,
-        Func<DateTime, DateTime, bool, System.Threading.Tasks.Task<string>> fetch)
+        Func<DateTime, DateTime, bool, Task<string>> fetch)
     {
         using var dialog = new DarkDialog("Consultar Ventas", width: 520);
         var start = DialogInputs.Date(today, dialog.ContentWidth);

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace LormeMex.Desktop.Ui.Dialogs;
@@ -35,7 +36,7 @@ internal static class TicketListDialog
     }
 
     public static void Show(IWin32Window owner, TicketListKind kind,
-        IReadOnlyList<TicketSummary> tickets, Func<IWin32Window, long, System.Threading.Tasks.Task> openDetail)
+        IReadOnlyList<TicketSummary> tickets, Func<IWin32Window, long, Task> openDetail)
     {
         using var dialog = new DarkDialog("Resultados", width: 520);
         dialog.AddBody(DialogInputs.Caption(
@@ -74,8 +75,8 @@ internal static class TicketListDialog
         dialog.ShowDialog(owner);
     }
 
-    private static async System.Threading.Tasks.Task OpenDetailAsync(
-        DarkDialog dialog, long ticketId, Func<IWin32Window, long, System.Threading.Tasks.Task> openDetail)
+    private static async Task OpenDetailAsync(
+        DarkDialog dialog, long ticketId, Func<IWin32Window, long, Task> openDetail)
     {
         try
         {

@@ -62,7 +62,7 @@ namespace LormeMex.Desktop.Ui.Operations
             // An empty day gets a warning notice instead of an empty list.
             if (winners.Count == 0)
             {
-                Alerts.Message(owner, "No hay tickets ganadores para esta fecha", null!, DialogIcon.Warning, NoticeMs);
+                Alerts.Message(owner, "No hay tickets ganadores para esta fecha", null, DialogIcon.Warning, NoticeMs);
                 return null;
             }
 
@@ -89,7 +89,7 @@ namespace LormeMex.Desktop.Ui.Operations
 
             // Prints only when the results dialog returns true.
             if (ResultsDialog.Show(owner, results, query.Value.Date, query.Value.InColumns))
-                await printFlow.PrintAsync(owner, Core.Reports.ResultsText.Build(results, query.Value.Date, query.Value.InColumns)).ConfigureAwait(true);
+                await printFlow.PrintAsync(owner, ResultsText.Build(results, query.Value.Date, query.Value.InColumns)).ConfigureAwait(true);
         }
 
         public async Task ShowSalesAsync()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LormeMex.Core.Api;
@@ -8,7 +9,6 @@ using LormeMex.Core.Sales;
 using LormeMex.Core.Session;
 using LormeMex.Core.Tickets;
 using LormeMex.Desktop.Infrastructure;
-using LormeMex.Desktop.Ui;
 using LormeMex.Desktop.Ui.Dialogs;
 
 namespace LormeMex.Desktop.Ui.Operations
@@ -200,7 +200,7 @@ namespace LormeMex.Desktop.Ui.Operations
                 return;
             }
 
-            System.Collections.Generic.IReadOnlyList<TicketSummary> tickets;
+            IReadOnlyList<TicketSummary> tickets;
             try
             {
                 using (BusyIndicator.Show(owner, "Espere, Buscando información..."))
