@@ -16,7 +16,7 @@ namespace LormeMex.Desktop.Ui.Operations
     /// <summary>
     /// Orchestrates the UI-driven ticket operations behind the cards grid: find and print the last
     /// ticket, look up a ticket for deletion or for payment (confirming against the totalizer
-    /// lines), and browse the ticket list by day or by week. Each step shows a branded dialog or
+    /// lines), and browse the sold or deleted tickets of a day. Each step shows a branded dialog or
     /// the busy overlay and reports results and failures through the shared dialog helpers.
     /// </summary>
     internal sealed class TicketOperationsFlow
@@ -187,7 +187,7 @@ namespace LormeMex.Desktop.Ui.Operations
         }
 
         /// <summary>
-        /// Asks for a day or week report, queries the date range under a busy indicator, and opens
+        /// Asks for sold or deleted tickets and a day, queries them under a busy indicator, and opens
         /// the results list. A failed query reports the themed "no hay tickets" note.
         /// </summary>
         public async Task ShowTicketsAsync()
